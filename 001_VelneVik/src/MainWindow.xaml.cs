@@ -495,7 +495,7 @@ namespace VelneVik
                 {
                     Dispatcher.InvokeAsync(async () =>
                     {
-                        await LaunchUpdaterAsync(false, null, "https://admin.example", autoStart: true);
+                        await LaunchUpdaterAsync(false, null, serverUrl, autoStart: true);
                     });
                 };
                 // _forceExit is set before Shutdown so OnClosing lets the window close instead of
@@ -994,7 +994,7 @@ namespace VelneVik
                 ComboVoices.Items.Add(v);
             var serverVoices = await _voiceService.GetServerVoicesAsync();
             foreach (var voice in serverVoices)
-                ComboVoices.Items.Add(new VoiceOption(voice.DisplayName, voice.VoiceName));
+                ComboVoices.Items.Add(new VoiceOption(voice.VoiceName, voice.DisplayName));
             if (!string.IsNullOrWhiteSpace(current))
             {
                 var localVoice = ComboVoices.Items.OfType<VoiceOption>().FirstOrDefault(x => x.Value == current);
@@ -1611,6 +1611,21 @@ namespace VelneVik
             WallpaperListPanel.Children.Add(addCard);
 
             _isInitializing = false;
+        }
+
+        /// <summary>
+        /// Depth-first search of the visual tree; the first T found is returned.
+        /// </summary>
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T found) return found;
+                var descendant = FindVisualChild<T>(child);
+                if (descendant != null) return descendant;
+            }
+            return null;
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace VelneVik.Models
         public bool AutoConfirm { get => Read("config", "自动确定", "") != "否"; set => Write("config", "自动确定", value ? "是" : "否"); }
         public bool MuteRenZiXingVoice { get => Read("config", "关闭任子行语音提醒", "") == "是"; set => Write("config", "关闭任子行语音提醒", value ? "是" : "否"); }
         public bool AutoMinimize { get => Read("config", "自动最小化", "") == "是"; set => Write("config", "自动最小化", value ? "是" : "否"); }
-        public string ServerUrl { get => "https://admin.server.example"; set => Write("config", "服务端地址", value); }
+        public string ServerUrl { get => Read("config", "服务端地址", "https://admin.server.example"); set => Write("config", "服务端地址", value); }
         public bool AutoStart { get => Read("config", "开机自启", "") != "否"; set => Write("config", "开机自启", value ? "是" : "否"); }
         public bool StartMinimized { get => Read("config", "启动最小化", "") == "是"; set => Write("config", "启动最小化", value ? "是" : "否"); }
         public bool LockPosition { get => Read("config", "锁定位置", "") == "是"; set => Write("config", "锁定位置", value ? "是" : "否"); }
