@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
+using VelneVik.Helpers;
 
 namespace VelneVik.Services;
 
@@ -131,7 +132,7 @@ public class AuthService
         }
         catch (Exception ex)
         {
-            Helpers.RuntimeDiagnostics.WriteException(ex);
+            RuntimeDiagnostics.WriteException(ex);
         }
     }
 

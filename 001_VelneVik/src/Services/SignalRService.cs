@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using VelneVik.Helpers;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace VelneVik.Services;
@@ -49,7 +50,7 @@ public class SignalRService
         catch (Exception ex)
         {
             // 服务端地址无效
-            Helpers.RuntimeDiagnostics.WriteException(ex);
+            RuntimeDiagnostics.WriteException(ex);
             return;
         }
         _stopCts = stopCts;
