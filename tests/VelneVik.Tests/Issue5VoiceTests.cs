@@ -4,8 +4,22 @@ using Xunit;
 
 namespace VelneVik.Tests;
 
-public class Issue5VoiceTests
+[Collection("AdminServer")]
+public class Issue5VoiceTests(AdminServerFixture fixture)
 {
+    [Fact]
+    public async Task Server_voices_come_after_ConfigureServerTts()
+    {
+        // Not disposed: Dispose stops the desktop framework's SoundPlayer, which Linux lacks.
+        var service = new VoiceService();
+        Assert.Empty(await service.GetServerVoicesAsync());
+
+        service.ConfigureServerTts(fixture.Url + "/", "token");
+        var voices = await service.GetServerVoicesAsync();
+        Assert.Contains(new ServerVoice("标准女声", "standard-female", 1, "female-01"), voices);
+        Assert.Equal(2, voices.Count);
+    }
+
     [Fact]
     public void Scene_text_follows_the_custom_switches()
     {
