@@ -1,0 +1,22 @@
+using System.Text.Json.Serialization;
+
+namespace LanmeFen;
+
+/// <summary>
+/// One entry of the check answer's "releaseNotes": a version between the installed and the
+/// latest one. The window shows it as a ReleaseNoteItem.
+/// </summary>
+public class ReleaseNote
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("releaseDate")]
+    public DateTime ReleaseDate { get; set; }
+
+    [JsonPropertyName("content")]
+    public string Content { get; set; } = "";
+
+    [JsonPropertyName("isImportant")]
+    public bool IsImportant { get; set; }
+}
