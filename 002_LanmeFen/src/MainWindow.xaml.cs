@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         ListReleaseNotes.ItemsSource = (_result.ReleaseNotes ?? []).Select(note => new ReleaseNoteItem
         {
             Version = note.Version,
-            DateText = note.ReleaseDate.ToString("yyyy-MM-dd"),
+            DateText = DateTime.TryParse(note.ReleaseDate, out var date) ? date.ToString("yyyy-MM-dd") : note.ReleaseDate,
             Content = note.Content,
             ImportantVisible = note.IsImportant ? Visibility.Visible : Visibility.Collapsed
         }).ToList();

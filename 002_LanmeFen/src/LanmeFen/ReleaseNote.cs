@@ -11,8 +11,11 @@ public class ReleaseNote
     [JsonPropertyName("version")]
     public string Version { get; set; } = "";
 
+    /// <summary>
+    /// "yyyy-MM-dd" as the server sends it; empty when the release has no date.
+    /// </summary>
     [JsonPropertyName("releaseDate")]
-    public DateTime ReleaseDate { get; set; }
+    public string ReleaseDate { get; set; } = "";
 
     [JsonPropertyName("content")]
     public string Content { get; set; } = "";

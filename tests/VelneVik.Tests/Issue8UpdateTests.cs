@@ -1,0 +1,154 @@
+using System.Reflection;
+using LanmeFen;
+using RendaVik;
+using Xunit;
+
+namespace VelneVik.Tests;
+
+public class Issue8UpdatePolicyTests
+{
+    // UpdatePolicy and UpdateCheckTrigger are compiled into both programs (linked files), so the
+    // name is ambiguous here; the client's copy is taken by reflection.
+    private static readonly Assembly Client = typeof(UpdaterRelay).Assembly;
+
+    private static object Call(string method, params object[] args) =>
+        Client.GetType("RendaVik.UpdatePolicy")!.GetMethod(method)!.Invoke(null, args)!;
+
+    [Theory]
+    [InlineData(false, true, false, true, "None")]
+    [InlineData(true, true, true, false, "Automatic")]
+    [InlineData(true, false, false, true, "Prompt")]
+    [InlineData(true, false, true, true, "None")]
+    [InlineData(true, false, false, false, "None")]
+    public void Decide(bool hasUpdate, bool isImportant, bool skipNormal, bool promptNormal, string expected)
+    {
+        Assert.Equal(expected, Call("Decide", hasUpdate, isImportant, skipNormal, promptNormal).ToString());
+    }
+
+    [Fact]
+    public void ShouldAutoStart()
+    {
+        Assert.Equal(true, Call("ShouldAutoStart", true, false));
+        Assert.Equal(true, Call("ShouldAutoStart", false, true));
+        Assert.Equal(false, Call("ShouldAutoStart", false, false));
+    }
+
+    [Fact]
+    public void ShouldCheckForUpdates()
+    {
+        var trigger = Client.GetType("RendaVik.UpdateCheckTrigger")!;
+        Assert.Equal(true, Call("ShouldCheckForUpdates", Enum.Parse(trigger, "Startup")));
+        Assert.Equal(false, Call("ShouldCheckForUpdates", Enum.Parse(trigger, "RuntimeTimer")));
+    }
+}
+
+[Collection("AdminServer")]
+public class Issue8UpdateTests : IDisposable
+{
+    private readonly AdminServerFixture _fixture;
+    private readonly string _appDir = Path.Combine(Path.GetTempPath(), "Issue8-" + Guid.NewGuid().ToString("N"));
+
+    public Issue8UpdateTests(AdminServerFixture fixture)
+    {
+        _fixture = fixture;
+        Directory.CreateDirectory(_appDir);
+    }
+
+    public void Dispose()
+    {
+        // Other tests share the stand-in's folders: leave no release or updater file behind.
+        foreach (var dir in new[] { _appDir, Path.Combine(_fixture.ReleasesDir, "9.1.0"), Path.Combine(_fixture.ReleasesDir, "9.2.0"), Path.Combine(_fixture.UpdaterDir, "lang") })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        File.Delete(Path.Combine(_fixture.ReleasesDir, "9.2.0.json"));
+        File.Delete(Path.Combine(_fixture.UpdaterDir, "LanmeFen.exe"));
+        File.Delete(Path.Combine(_fixture.UpdaterDir, "LanmeFen.dll"));
+    }
+
+    [Fact]
+    public async Task Relay_brings_changed_updater_files_after_the_wait_and_leaves_unchanged_ones()
+    {
+        Write(_fixture.UpdaterDir, "LanmeFen.exe", "new updater");
+        Write(_fixture.UpdaterDir, "LanmeFen.dll", "same library");
+        Write(_fixture.UpdaterDir, "lang/zh.txt", "中文");
+        Write(_appDir, "LanmeFen.exe", "old updater");
+        Write(_appDir, "LanmeFen.dll", "same library");
+        var unchangedTime = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        File.SetLastWriteTimeUtc(Path.Combine(_appDir, "LanmeFen.dll"), unchangedTime);
+
+        var waits = new List<string>();
+        using var client = new HttpClient { BaseAddress = new Uri(_fixture.Url + "/") };
+        var relay = new UpdaterRelay(_appDir, client, _ =>
+        {
+            // 记录等待时本地文件的内容：此时还不应被替换
+            waits.Add(File.ReadAllText(Path.Combine(_appDir, "LanmeFen.exe")));
+            return Task.CompletedTask;
+        });
+        await relay.ApplyAsync(CancellationToken.None);
+
+        Assert.Equal(["old updater"], waits);
+        Assert.Equal("new updater", File.ReadAllText(Path.Combine(_appDir, "LanmeFen.exe")));
+        Assert.Equal("中文", File.ReadAllText(Path.Combine(_appDir, "lang", "zh.txt")));
+        Assert.Equal(unchangedTime, File.GetLastWriteTimeUtc(Path.Combine(_appDir, "LanmeFen.dll")));
+
+        // Nothing differs any more: no replacement and no wait.
+        await relay.ApplyAsync(CancellationToken.None);
+        Assert.Single(waits);
+    }
+
+    [Fact]
+    public async Task Runner_turns_an_older_folder_into_the_newer_release()
+    {
+        WriteReleases();
+        Write(_fixture.ReleasesDir, "9.2.0.json", """{"isImportant":true,"releaseDate":"2025-03-01","content":"修复识别窗口"}""");
+
+        using var runner = new UpdateRunner(_appDir, _fixture.Url, "token");
+        var result = await runner.CheckAsync("9.1.0", CancellationToken.None);
+        Assert.True(result.HasUpdate);
+        var note = Assert.Single(result.ReleaseNotes);
+        Assert.Equal(("9.2.0", "2025-03-01", "修复识别窗口", true), (note.Version, note.ReleaseDate, note.Content, note.IsImportant));
+
+        await runner.ApplyAsync(result, CancellationToken.None);
+
+        Assert.Equal(Snapshot(Path.Combine(_fixture.ReleasesDir, "9.2.0")), Snapshot(_appDir));
+    }
+
+    [Fact]
+    public async Task Runner_refuses_a_download_whose_md5_is_wrong_and_replaces_nothing()
+    {
+        WriteReleases();
+        using var runner = new UpdateRunner(_appDir, _fixture.Url, "token");
+        var result = await runner.CheckAsync("9.1.0", CancellationToken.None);
+
+        // Changed on the server after the check: same size, other md5.
+        Write(_fixture.ReleasesDir, "9.2.0/config.txt", "mode=X");
+        await Assert.ThrowsAsync<InvalidDataException>(() => runner.ApplyAsync(result, CancellationToken.None));
+
+        Assert.Equal(Snapshot(Path.Combine(_fixture.ReleasesDir, "9.1.0")), Snapshot(_appDir));
+    }
+
+    /// <summary>9.1.0 is installed in the app folder; 9.2.0 adds, modifies and deletes a file.</summary>
+    private void WriteReleases()
+    {
+        foreach (var dir in new[] { Path.Combine(_fixture.ReleasesDir, "9.1.0"), _appDir })
+        {
+            Write(dir, "VelneVik.dll", "same");
+            Write(dir, "config.txt", "mode=A");
+            Write(dir, "old.txt", "obsolete");
+        }
+        var latest = Path.Combine(_fixture.ReleasesDir, "9.2.0");
+        Write(latest, "VelneVik.dll", "same");
+        Write(latest, "config.txt", "mode=B");
+        Write(latest, "Resources/new.png", "png");
+    }
+
+    private static void Write(string dir, string relative, string text)
+    {
+        var path = Path.Combine(dir, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    private static Dictionary<string, string> Snapshot(string dir) =>
+        Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
+            .ToDictionary(file => Path.GetRelativePath(dir, file).Replace('\\', '/'), File.ReadAllText);
+}
