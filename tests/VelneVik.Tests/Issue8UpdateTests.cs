@@ -1,5 +1,5 @@
-using System.Reflection;
-using LanmeFen;
+extern alias lanmefen;
+using lanmefen::LanmeFen;
 using RendaVik;
 using Xunit;
 
@@ -7,38 +7,22 @@ namespace VelneVik.Tests;
 
 public class Issue8UpdatePolicyTests
 {
-    // UpdatePolicy and UpdateCheckTrigger are compiled into both programs (linked files), so the
-    // name is ambiguous here; the client's copy is taken by reflection.
-    private static readonly Assembly Client = typeof(UpdaterRelay).Assembly;
-
-    private static object Call(string method, params object[] args) =>
-        Client.GetType("RendaVik.UpdatePolicy")!.GetMethod(method)!.Invoke(null, args)!;
-
-    [Theory]
-    [InlineData(false, true, false, true, "None")]
-    [InlineData(true, true, true, false, "Automatic")]
-    [InlineData(true, false, false, true, "Prompt")]
-    [InlineData(true, false, true, true, "None")]
-    [InlineData(true, false, false, false, "None")]
-    public void Decide(bool hasUpdate, bool isImportant, bool skipNormal, bool promptNormal, string expected)
-    {
-        Assert.Equal(expected, Call("Decide", hasUpdate, isImportant, skipNormal, promptNormal).ToString());
-    }
-
     [Fact]
-    public void ShouldAutoStart()
+    public void Update_policy_decisions()
     {
-        Assert.Equal(true, Call("ShouldAutoStart", true, false));
-        Assert.Equal(true, Call("ShouldAutoStart", false, true));
-        Assert.Equal(false, Call("ShouldAutoStart", false, false));
-    }
+        Assert.Equal(UpdateAction.None, UpdatePolicy.Decide(false, true, false, true));
+        // 重要更新总是自动安装，忽略跳过和提示设置
+        Assert.Equal(UpdateAction.Automatic, UpdatePolicy.Decide(true, true, true, false));
+        Assert.Equal(UpdateAction.Prompt, UpdatePolicy.Decide(true, false, false, true));
+        Assert.Equal(UpdateAction.None, UpdatePolicy.Decide(true, false, true, true));
+        Assert.Equal(UpdateAction.None, UpdatePolicy.Decide(true, false, false, false));
 
-    [Fact]
-    public void ShouldCheckForUpdates()
-    {
-        var trigger = Client.GetType("RendaVik.UpdateCheckTrigger")!;
-        Assert.Equal(true, Call("ShouldCheckForUpdates", Enum.Parse(trigger, "Startup")));
-        Assert.Equal(false, Call("ShouldCheckForUpdates", Enum.Parse(trigger, "RuntimeTimer")));
+        Assert.True(UpdatePolicy.ShouldAutoStart(true, false));
+        Assert.True(UpdatePolicy.ShouldAutoStart(false, true));
+        Assert.False(UpdatePolicy.ShouldAutoStart(false, false));
+
+        Assert.True(UpdatePolicy.ShouldCheckForUpdates(UpdateCheckTrigger.Startup));
+        Assert.False(UpdatePolicy.ShouldCheckForUpdates(UpdateCheckTrigger.RuntimeTimer));
     }
 }
 
