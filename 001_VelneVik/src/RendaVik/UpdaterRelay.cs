@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 
 namespace RendaVik;
@@ -40,28 +39,17 @@ public class UpdaterRelay
         {
             foreach (var file in manifest)
             {
-                var target = ResolvePath(root, file.FilePath);
-                if (File.Exists(target) && string.Equals(ComputeMd5(target), file.Md5, StringComparison.OrdinalIgnoreCase))
+                var target = UpdateFileTransfer.ResolvePath(root, file.FilePath);
+                if (File.Exists(target) && string.Equals(UpdateFileTransfer.ComputeMd5(target), file.Md5, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 // 先下载到同目录的临时文件，校验通过后再替换
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var temp = target + ".download";
                 staged.Add((temp, target));
-                using (var response = await _client.GetAsync(
+                await UpdateFileTransfer.DownloadVerifiedAsync(_client,
                     $"api/updater/file?path={Uri.EscapeDataString(file.FilePath)}",
-                    HttpCompletionOption.ResponseHeadersRead,
-                    cancellationToken))
-                {
-                    response.EnsureSuccessStatusCode();
-                    await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                    await using var output = File.Create(temp);
-                    await source.CopyToAsync(output, cancellationToken);
-                }
-
-                if (new FileInfo(temp).Length != file.FileSize ||
-                    !string.Equals(ComputeMd5(temp), file.Md5, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException($"更新器文件校验失败：{file.FilePath}");
+                    temp, file.FilePath, file.FileSize, file.Md5, cancellationToken);
             }
 
             if (staged.Count == 0) return;
@@ -80,25 +68,6 @@ public class UpdaterRelay
                 try { File.Delete(temp); } catch { }
             }
         }
-    }
-
-    /// <summary>
-    /// Manifest paths use '/' separators. A path that resolves outside the base folder (rooted or
-    /// climbing with "..") is refused before anything is written.
-    /// </summary>
-    private static string ResolvePath(string root, string relativePath)
-    {
-        var full = string.IsNullOrWhiteSpace(relativePath) ? root : Path.GetFullPath(Path.Combine(root, relativePath));
-        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
-        if (full.Length <= prefix.Length || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException($"更新器清单中的路径无效：{relativePath}");
-        return full;
-    }
-
-    private static string ComputeMd5(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexStringLower(MD5.HashData(stream));
     }
 
     private sealed class UpdaterFile

@@ -3,7 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
+using RendaVik;
 
 namespace LanmeFen;
 
@@ -54,10 +54,10 @@ public class UpdateRunner : IDisposable
     public async Task ApplyAsync(UpdateCheckResult result, CancellationToken cancellationToken)
     {
         var downloads = (result.Files?.Added ?? []).Concat(result.Files?.Modified ?? [])
-            .Select(file => (File: file, Target: ResolvePath(file.FilePath)))
+            .Select(file => (File: file, Target: UpdateFileTransfer.ResolvePath(_appDir, file.FilePath)))
             .ToList();
         var deletions = (result.Files?.Deleted ?? [])
-            .Select(file => ResolvePath(file.FilePath))
+            .Select(file => UpdateFileTransfer.ResolvePath(_appDir, file.FilePath))
             .ToList();
 
         ProgressChanged?.Invoke(0, "正在等待旺牛助手退出...");
@@ -76,20 +76,9 @@ public class UpdateRunner : IDisposable
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 var temp = target + ".download";
                 staged.Add((temp, target));
-                using (var response = await _client.GetAsync(
+                await UpdateFileTransfer.DownloadVerifiedAsync(_client,
                     $"api/version/file?version={Uri.EscapeDataString(result.LatestVersion)}&path={Uri.EscapeDataString(file.FilePath)}",
-                    HttpCompletionOption.ResponseHeadersRead,
-                    cancellationToken))
-                {
-                    response.EnsureSuccessStatusCode();
-                    await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                    await using var output = File.Create(temp);
-                    await source.CopyToAsync(output, cancellationToken);
-                }
-
-                if (new FileInfo(temp).Length != file.FileSize ||
-                    !string.Equals(ComputeMd5(temp), file.Md5, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException($"文件校验失败：{file.FilePath}");
+                    temp, file.FilePath, file.FileSize, file.Md5, cancellationToken);
                 doneSize += file.FileSize;
             }
 
@@ -153,24 +142,5 @@ public class UpdateRunner : IDisposable
                 throw new IOException("旺牛助手仍在运行，无法完成更新，请关闭后重试");
             await Task.Delay(250, cancellationToken);
         }
-    }
-
-    /// <summary>
-    /// Release paths use '/' separators. A path that resolves outside appDir (rooted or climbing
-    /// with "..") is refused.
-    /// </summary>
-    private string ResolvePath(string relativePath)
-    {
-        var full = string.IsNullOrWhiteSpace(relativePath) ? _appDir : Path.GetFullPath(Path.Combine(_appDir, relativePath));
-        var prefix = Path.EndsInDirectorySeparator(_appDir) ? _appDir : _appDir + Path.DirectorySeparatorChar;
-        if (full.Length <= prefix.Length || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException($"更新文件路径无效：{relativePath}");
-        return full;
-    }
-
-    private static string ComputeMd5(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexStringLower(MD5.HashData(stream));
     }
 }

@@ -1,0 +1,49 @@
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+
+namespace RendaVik;
+
+/// <summary>
+/// 更新文件的下载与校验，客户端的 UpdaterRelay 与更新器 LanmeFen 共用（LanmeFen 以链接方式编译本文件）。
+/// </summary>
+public static class UpdateFileTransfer
+{
+    /// <summary>
+    /// Paths from the server use '/' separators. A path that resolves outside the folder (rooted
+    /// or climbing with "..") is refused before anything is written.
+    /// </summary>
+    public static string ResolvePath(string root, string relativePath)
+    {
+        var full = string.IsNullOrWhiteSpace(relativePath) ? root : Path.GetFullPath(Path.Combine(root, relativePath));
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        if (full.Length <= prefix.Length || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException($"更新文件路径无效：{relativePath}");
+        return full;
+    }
+
+    /// <summary>
+    /// Downloads into temp and checks its size and md5; a mismatch throws, so the caller replaces
+    /// nothing.
+    /// </summary>
+    public static async Task DownloadVerifiedAsync(HttpClient client, string requestUri, string temp,
+        string filePath, long fileSize, string md5, CancellationToken cancellationToken)
+    {
+        using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+        {
+            response.EnsureSuccessStatusCode();
+            await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+            await using var output = File.Create(temp);
+            await source.CopyToAsync(output, cancellationToken);
+        }
+
+        if (new FileInfo(temp).Length != fileSize || !string.Equals(ComputeMd5(temp), md5, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException($"文件校验失败：{filePath}");
+    }
+
+    public static string ComputeMd5(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexStringLower(MD5.HashData(stream));
+    }
+}
