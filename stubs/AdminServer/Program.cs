@@ -21,7 +21,6 @@ var names = new ConcurrentDictionary<string, string>();
 // --- 授权 ---
 app.MapPost("/api/client/auth", (AuthRequest request) =>
 {
-    if (!string.IsNullOrEmpty(request.Hwid)) names.TryAdd(request.Hwid, request.UserName ?? "");
     return Results.Json(new
     {
         success = false,
@@ -92,11 +91,13 @@ app.MapPost("/api/admin/command", async (CommandRequest request, IHubContext<Cli
     var clients = hub.Clients.Group(request.Hwid ?? "");
     switch (request.Command)
     {
-        case "NameUpdated":
-            if (!string.IsNullOrEmpty(request.Hwid) && !string.IsNullOrEmpty(request.Argument)) names[request.Hwid] = request.Argument;
-            await clients.SendAsync(request.Command, request.Argument ?? "");
-            break;
         case "LicenseUpdated":
+            // 授权替身不签发授权：只转发已经过去的到期时间
+            if (!DateTime.TryParse(request.Argument, out var expireTime) || expireTime >= DateTime.Now)
+                return Results.BadRequest(new { success = false, message = "替身只转发已过期的到期时间" });
+            await clients.SendAsync(request.Command, request.Argument);
+            break;
+        case "NameUpdated":
         case "ForceUpdate":
             await clients.SendAsync(request.Command, request.Argument ?? "");
             break;

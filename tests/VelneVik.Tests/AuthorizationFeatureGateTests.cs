@@ -56,5 +56,11 @@ public class AuthorizationFeatureGateTests
         Assert.True(gate.CanUseFeatures);
         Assert.True(gate.UpdateAuthorization(Past));
         Assert.False(gate.CanUseFeatures);
+
+        // Expired between two checks: the next check reports the end even without an authoritative answer.
+        gate.UpdateAuthorization(DateTime.Now.AddMilliseconds(50));
+        Thread.Sleep(100);
+        Assert.True(gate.ApplyServerCheck(false, false, DateTime.MinValue));
+        Assert.False(gate.ApplyServerCheck(false, false, DateTime.MinValue));
     }
 }

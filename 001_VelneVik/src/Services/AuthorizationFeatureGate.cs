@@ -7,7 +7,7 @@ namespace VelneVik.Services;
 /// Use is allowed only after an authoritative answer that is authenticated and not expired. The
 /// number given to the constructor is how many checks in a row may go without an authoritative
 /// answer: the check that reaches it denies use (连续无法验证授权). Each call returns true when it is
-/// the one that ends use.
+/// the one that ends use, also when the date expired since the last call.
 /// </summary>
 public sealed class AuthorizationFeatureGate
 {
@@ -15,6 +15,7 @@ public sealed class AuthorizationFeatureGate
     private int _unverifiedChecks;
     private bool _authorized;
     private DateTime _expireTime = DateTime.MinValue;
+    private bool _allowedAfterLastCall;
 
     public AuthorizationFeatureGate(int maxUnverifiedChecks)
     {
@@ -34,7 +35,6 @@ public sealed class AuthorizationFeatureGate
 
     public bool ApplyServerCheck(bool isAuthoritative, bool isAuthenticated, DateTime expireTime)
     {
-        var couldUse = CanUseFeatures;
         if (isAuthoritative)
         {
             _unverifiedChecks = 0;
@@ -45,6 +45,8 @@ public sealed class AuthorizationFeatureGate
         {
             _authorized = false;
         }
-        return couldUse && !CanUseFeatures;
+        var couldUse = _allowedAfterLastCall;
+        _allowedAfterLastCall = CanUseFeatures;
+        return couldUse && !_allowedAfterLastCall;
     }
 }

@@ -6,11 +6,11 @@ using Xunit;
 namespace VelneVik.Tests;
 
 [Collection("AdminServer")]
-public class Issue4ServerTests
+public class ServerConnectionTests
 {
     private readonly AdminServerFixture _fixture;
 
-    public Issue4ServerTests(AdminServerFixture fixture)
+    public ServerConnectionTests(AdminServerFixture fixture)
     {
         _fixture = fixture;
     }
@@ -45,17 +45,14 @@ public class Issue4ServerTests
     public async Task Name_update_reaches_the_server()
     {
         var hwid = "HW-" + Guid.NewGuid().ToString("N");
-        var auth = new AuthService(_fixture.Url);
-        await auth.CheckAuthorizationAsync("未命名用户", hwid);
-
-        await auth.UpdateNetbarNameAsync("星光网咖", hwid);
+        await new AuthService(_fixture.Url).UpdateNetbarNameAsync("星光网咖", hwid);
 
         Assert.Equal("星光网咖", await _fixture.GetClientNameAsync(hwid));
     }
 
     [Theory]
     [InlineData("NameUpdated", "星光网咖")]
-    [InlineData("LicenseUpdated", "2030-01-01 00:00:00")]
+    [InlineData("LicenseUpdated", "2020-01-01 00:00:00")]
     [InlineData("ForceUpdate", "http://127.0.0.1:5000")]
     [InlineData("RestartClient", null)]
     [InlineData("Kick", null)]
