@@ -1,4 +1,5 @@
 using System.Windows;
+using RendaVik;
 
 namespace LanmeFen;
 
@@ -39,7 +40,7 @@ public partial class App : Application
         if (silent)
         {
             // 静默模式：不显示窗口，更新完成或失败后直接退出
-            await RunSilentAsync(version, server, token);
+            await RunSilentAsync(version, server, token, autoStart);
             Shutdown();
             return;
         }
@@ -47,19 +48,36 @@ public partial class App : Application
         new MainWindow(version, server, token, autoStart).Show();
     }
 
-    private static async Task RunSilentAsync(string version, string server, string? token)
+    /// <summary>
+    /// Installs only when UpdatePolicy.ShouldAutoStart allows, since there is no button. Ending
+    /// without a completed update, the client is started with --skip-update-check.
+    /// </summary>
+    private static async Task RunSilentAsync(string version, string server, string? token, bool autoStart)
     {
+        using var runner = new UpdateRunner(AppContext.BaseDirectory, server, token);
+        var updated = false;
         try
         {
-            using var runner = new UpdateRunner(AppContext.BaseDirectory, server, token);
             var result = await runner.CheckAsync(version, CancellationToken.None);
-            if (!result.HasUpdate) return;
-            await runner.ApplyAsync(result, CancellationToken.None);
-            runner.StartClient();
+            if (result.HasUpdate && UpdatePolicy.ShouldAutoStart(result.IsImportant, autoStart))
+            {
+                await runner.ApplyAsync(result, CancellationToken.None);
+                updated = true;
+            }
         }
         catch
         {
             // 静默模式没有界面，失败即结束本次更新
+        }
+
+        try
+        {
+            if (updated) runner.StartClient();
+            else runner.StartClient("--skip-update-check");
+        }
+        catch
+        {
+            // 没有界面，启动失败不提示
         }
     }
 }

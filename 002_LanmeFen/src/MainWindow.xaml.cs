@@ -11,7 +11,7 @@ public partial class MainWindow : Window
     private readonly bool _autoStart;
     private readonly UpdateRunner _runner;
     private UpdateCheckResult? _result;
-    private bool _updating;
+    private bool _updated;
 
     public MainWindow(string currentVersion, string serverUrl, string? token, bool autoStart)
     {
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         ListReleaseNotes.ItemsSource = (_result.ReleaseNotes ?? []).Select(note => new ReleaseNoteItem
         {
             Version = note.Version,
-            DateText = DateTime.TryParse(note.ReleaseDate, out var date) ? date.ToString("yyyy-MM-dd") : note.ReleaseDate,
+            DateText = note.ReleaseDate,
             Content = note.Content,
             ImportantVisible = note.IsImportant ? Visibility.Visible : Visibility.Collapsed
         }).ToList();
@@ -71,8 +71,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RunUpdateAsync()
     {
-        if (_result == null || _updating) return;
-        _updating = true;
+        if (_result == null) return;
         BtnUpdate.IsEnabled = false;
         TxtStatus.ClearValue(TextBlock.ForegroundProperty);
         try
@@ -83,9 +82,10 @@ public partial class MainWindow : Window
         {
             ShowError($"更新失败：{ex.Message}");
             BtnUpdate.IsEnabled = true;
-            _updating = false;
             return;
         }
+
+        _updated = true;
 
         try
         {
@@ -114,8 +114,16 @@ public partial class MainWindow : Window
         TxtStatus.Foreground = Brushes.OrangeRed;
     }
 
+    /// <summary>
+    /// The client shut itself down when it started the updater: closed without a completed
+    /// update, it is started again with --skip-update-check.
+    /// </summary>
     private void OnClosed(object? sender, EventArgs e)
     {
+        if (!_updated)
+        {
+            try { _runner.StartClient("--skip-update-check"); } catch { }
+        }
         _runner.ProgressChanged -= OnProgressChanged;
         _runner.Dispose();
     }

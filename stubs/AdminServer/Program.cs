@@ -68,7 +68,7 @@ app.MapGet("/api/version/check", (string? currentVersion) =>
 });
 
 app.MapGet("/api/version/file", (string version, string path) =>
-    ServeFile(Path.Combine(releasesDir, version), path));
+    ServeFile(releasesDir, version + "/" + path));
 
 app.MapGet("/api/updater/manifest", () => Results.Json(Manifest(updaterDir).Values));
 app.MapGet("/api/updater/file", (string path) => ServeFile(updaterDir, path));

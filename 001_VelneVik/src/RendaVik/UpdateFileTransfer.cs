@@ -23,11 +23,43 @@ public static class UpdateFileTransfer
     }
 
     /// <summary>
-    /// Downloads into temp and checks its size and md5; a mismatch throws, so the caller replaces
-    /// nothing.
+    /// Each target is first downloaded (download(index, temp)) into a temporary file beside it;
+    /// only when all of them are in does beforeReplace run and each temp file move over its target.
+    /// 失败时清理未移动的临时文件，已安装的文件保持不变。
+    /// </summary>
+    public static async Task ReplaceVerifiedAsync(IReadOnlyList<string> targets,
+        Func<int, string, Task> download, Func<Task> beforeReplace)
+    {
+        var staged = new List<(string Temp, string Target)>();
+        try
+        {
+            for (var i = 0; i < targets.Count; i++)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(targets[i])!);
+                var temp = targets[i] + ".download";
+                staged.Add((temp, targets[i]));
+                await download(i, temp);
+            }
+
+            await beforeReplace();
+            foreach (var (temp, target) in staged)
+                File.Move(temp, target, true);
+            staged.Clear();
+        }
+        finally
+        {
+            foreach (var (temp, _) in staged)
+            {
+                try { File.Delete(temp); } catch { }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Downloads into temp and checks its md5; a mismatch throws, so the caller replaces nothing.
     /// </summary>
     public static async Task DownloadVerifiedAsync(HttpClient client, string requestUri, string temp,
-        string filePath, long fileSize, string md5, CancellationToken cancellationToken)
+        string filePath, string md5, CancellationToken cancellationToken)
     {
         using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
         {
@@ -37,7 +69,7 @@ public static class UpdateFileTransfer
             await source.CopyToAsync(output, cancellationToken);
         }
 
-        if (new FileInfo(temp).Length != fileSize || !string.Equals(ComputeMd5(temp), md5, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(ComputeMd5(temp), md5, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException($"文件校验失败：{filePath}");
     }
 

@@ -34,40 +34,18 @@ public class UpdaterRelay
             ?? [];
 
         var root = Path.GetFullPath(_baseDir);
-        var staged = new List<(string Temp, string Target)>();
-        try
-        {
-            foreach (var file in manifest)
-            {
-                var target = UpdateFileTransfer.ResolvePath(root, file.FilePath);
-                if (File.Exists(target) && string.Equals(UpdateFileTransfer.ComputeMd5(target), file.Md5, StringComparison.OrdinalIgnoreCase))
-                    continue;
+        var changed = manifest
+            .Select(file => (File: file, Target: UpdateFileTransfer.ResolvePath(root, file.FilePath)))
+            .Where(d => !File.Exists(d.Target) || !string.Equals(UpdateFileTransfer.ComputeMd5(d.Target), d.File.Md5, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        if (changed.Count == 0) return;
 
-                // 先下载到同目录的临时文件，校验通过后再替换
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                var temp = target + ".download";
-                staged.Add((temp, target));
-                await UpdateFileTransfer.DownloadVerifiedAsync(_client,
-                    $"api/updater/file?path={Uri.EscapeDataString(file.FilePath)}",
-                    temp, file.FilePath, file.FileSize, file.Md5, cancellationToken);
-            }
-
-            if (staged.Count == 0) return;
-
-            // 旧更新器退出后才能覆盖它的文件
-            await _waitForUpdaterExit(cancellationToken);
-            foreach (var (temp, target) in staged)
-                File.Move(temp, target, true);
-            staged.Clear();
-        }
-        finally
-        {
-            // 失败时清理未移动的临时文件
-            foreach (var (temp, _) in staged)
-            {
-                try { File.Delete(temp); } catch { }
-            }
-        }
+        // 先下载到同目录的临时文件，校验通过后，旧更新器退出才能覆盖它的文件
+        await UpdateFileTransfer.ReplaceVerifiedAsync(changed.Select(d => d.Target).ToList(),
+            (i, temp) => UpdateFileTransfer.DownloadVerifiedAsync(_client,
+                $"api/updater/file?path={Uri.EscapeDataString(changed[i].File.FilePath)}",
+                temp, changed[i].File.FilePath, changed[i].File.Md5, cancellationToken),
+            () => _waitForUpdaterExit(cancellationToken));
     }
 
     private sealed class UpdaterFile

@@ -48,7 +48,7 @@ public class UpdateRunner : IDisposable
 
     /// <summary>
     /// Every added and modified file is downloaded into a temporary file beside its target and
-    /// checked (size and md5) before any file is replaced, so a bad download leaves the installed
+    /// checked (md5) before any file is replaced, so a bad download leaves the installed
     /// version as it was. All paths are checked to stay inside appDir before anything is written.
     /// </summary>
     public async Task ApplyAsync(UpdateCheckResult result, CancellationToken cancellationToken)
@@ -65,37 +65,22 @@ public class UpdateRunner : IDisposable
 
         var totalSize = Math.Max(1, downloads.Sum(d => d.File.FileSize));
         long doneSize = 0;
-        var staged = new List<(string Temp, string Target)>();
-        try
-        {
-            for (var i = 0; i < downloads.Count; i++)
+        await UpdateFileTransfer.ReplaceVerifiedAsync(downloads.Select(d => d.Target).ToList(),
+            async (i, temp) =>
             {
-                var (file, target) = downloads[i];
+                var file = downloads[i].File;
                 ProgressChanged?.Invoke((int)(doneSize * 90 / totalSize), $"正在下载 {file.FilePath}（{i + 1}/{downloads.Count}）");
-
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                var temp = target + ".download";
-                staged.Add((temp, target));
                 await UpdateFileTransfer.DownloadVerifiedAsync(_client,
                     $"api/version/file?version={Uri.EscapeDataString(result.LatestVersion)}&path={Uri.EscapeDataString(file.FilePath)}",
-                    temp, file.FilePath, file.FileSize, file.Md5, cancellationToken);
+                    temp, file.FilePath, file.Md5, cancellationToken);
                 doneSize += file.FileSize;
-            }
-
-            // 全部校验通过后再替换
-            ProgressChanged?.Invoke(90, "正在安装更新...");
-            foreach (var (temp, target) in staged)
-                File.Move(temp, target, true);
-            staged.Clear();
-        }
-        finally
-        {
-            // 失败时清理未移动的临时文件
-            foreach (var (temp, _) in staged)
+            },
+            () =>
             {
-                try { File.Delete(temp); } catch { }
-            }
-        }
+                // 全部校验通过后再替换
+                ProgressChanged?.Invoke(90, "正在安装更新...");
+                return Task.CompletedTask;
+            });
 
         foreach (var path in deletions)
         {
@@ -105,19 +90,21 @@ public class UpdateRunner : IDisposable
     }
 
     /// <summary>
-    /// 更新完成后重新启动旺牛助手（与更新器同一目录）。
+    /// 重新启动旺牛助手（与更新器同一目录）：更新完成后不带参数；未完成更新时带 --skip-update-check。
     /// </summary>
-    public void StartClient()
+    public void StartClient(params string[] arguments)
     {
         var client = Path.Combine(_appDir, "VelneVik.exe");
         if (!File.Exists(client))
             throw new FileNotFoundException("未找到旺牛助手主程序", client);
-        using var process = Process.Start(new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = client,
             WorkingDirectory = _appDir,
             UseShellExecute = false
-        });
+        };
+        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+        using var process = Process.Start(startInfo);
     }
 
     public void Dispose()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VelneVik.Tests;
 
-public class Issue8UpdatePolicyTests
+public class UpdatePolicyTests
 {
     [Fact]
     public void Update_policy_decisions()
@@ -27,12 +27,13 @@ public class Issue8UpdatePolicyTests
 }
 
 [Collection("AdminServer")]
-public class Issue8UpdateTests : IDisposable
+public class UpdaterTests : IDisposable
 {
     private readonly AdminServerFixture _fixture;
-    private readonly string _appDir = Path.Combine(Path.GetTempPath(), "Issue8-" + Guid.NewGuid().ToString("N"));
+    // The app folder sits in a folder of its own, so "../" from it stays inside the test's folders.
+    private readonly string _appDir = Path.Combine(Path.GetTempPath(), "UpdaterTests-" + Guid.NewGuid().ToString("N"), "app");
 
-    public Issue8UpdateTests(AdminServerFixture fixture)
+    public UpdaterTests(AdminServerFixture fixture)
     {
         _fixture = fixture;
         Directory.CreateDirectory(_appDir);
@@ -41,7 +42,7 @@ public class Issue8UpdateTests : IDisposable
     public void Dispose()
     {
         // Other tests share the stand-in's folders: leave no release or updater file behind.
-        foreach (var dir in new[] { _appDir, Path.Combine(_fixture.ReleasesDir, "9.1.0"), Path.Combine(_fixture.ReleasesDir, "9.2.0"), Path.Combine(_fixture.UpdaterDir, "lang") })
+        foreach (var dir in new[] { Path.GetDirectoryName(_appDir)!, Path.Combine(_fixture.ReleasesDir, "9.1.0"), Path.Combine(_fixture.ReleasesDir, "9.2.0"), Path.Combine(_fixture.UpdaterDir, "lang") })
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         File.Delete(Path.Combine(_fixture.ReleasesDir, "9.2.0.json"));
         File.Delete(Path.Combine(_fixture.UpdaterDir, "LanmeFen.exe"));
@@ -97,7 +98,7 @@ public class Issue8UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Runner_refuses_a_download_whose_md5_is_wrong_and_replaces_nothing()
+    public async Task Runner_refuses_a_wrong_md5_or_a_path_outside_its_folder_and_changes_nothing()
     {
         WriteReleases();
         using var runner = new UpdateRunner(_appDir, _fixture.Url, "token");
@@ -106,7 +107,16 @@ public class Issue8UpdateTests : IDisposable
         // Changed on the server after the check: same size, other md5.
         Write(_fixture.ReleasesDir, "9.2.0/config.txt", "mode=X");
         await Assert.ThrowsAsync<InvalidDataException>(() => runner.ApplyAsync(result, CancellationToken.None));
+        Assert.Equal(Snapshot(Path.Combine(_fixture.ReleasesDir, "9.1.0")), Snapshot(_appDir));
 
+        Write(Path.GetDirectoryName(_appDir)!, "outside.txt", "keep");
+        var outside = new UpdateCheckResult
+        {
+            LatestVersion = "9.2.0",
+            Files = new UpdateFiles { Deleted = [new DeletedFile { FilePath = "../outside.txt" }] }
+        };
+        await Assert.ThrowsAsync<InvalidDataException>(() => runner.ApplyAsync(outside, CancellationToken.None));
+        Assert.True(File.Exists(Path.Combine(_appDir, "..", "outside.txt")));
         Assert.Equal(Snapshot(Path.Combine(_fixture.ReleasesDir, "9.1.0")), Snapshot(_appDir));
     }
 
