@@ -386,6 +386,7 @@ namespace VelneVik
                     _wallpaperService.SetWallpaperFiles(paths);
                     _wallpaperService.UpdateInterval(_config.WallpaperInterval);
                     _wallpaperService.SetMute(_config.WallpaperMute);
+                    _wallpaperService.SetStretch(_config.WallpaperStretch);
                     _wallpaperService.Start(_config.WallpaperDelay, _config.ShowQRCode, _config.DisplayMode);
                 }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
@@ -27,23 +26,6 @@ public static class ScreenHelper
         return new Rect(screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height);
     }
 
-    /// <summary>
-    /// Appends one timestamped line to wallpaper.log beside RuntimeDiagnostics' runtime.log.
-    /// Failures are swallowed so logging never breaks the wallpaper.
-    /// </summary>
-    public static void LogWallpaper(string message)
-    {
-        try
-        {
-            var directory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "VelneVik", "Logs");
-            Directory.CreateDirectory(directory);
-            File.AppendAllText(Path.Combine(directory, "wallpaper.log"),
-                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
-        }
-        catch
-        {
-        }
-    }
+    /// <summary>Appends one timestamped line to wallpaper.log beside RuntimeDiagnostics' runtime.log.</summary>
+    public static void LogWallpaper(string message) => RuntimeDiagnostics.AppendLog("wallpaper.log", message);
 }

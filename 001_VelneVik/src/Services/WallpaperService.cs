@@ -152,11 +152,10 @@ public class WallpaperService : IDisposable
         _stretch = stretch;
         if (_window != null)
         {
-            // Any value other than UniformToFill maps to Fill.
             var s = stretch switch
             {
                 "UniformToFill" => Stretch.UniformToFill,
-                "Fill" => Stretch.Fill,
+                "Uniform" => Stretch.Uniform,
                 _ => Stretch.Fill
             };
             _window.VideoPlayer.Stretch = s;
@@ -281,7 +280,7 @@ public class WallpaperService : IDisposable
         var stretch = _stretch switch
         {
             "UniformToFill" => Stretch.UniformToFill,
-            "Fill" => Stretch.Fill,
+            "Uniform" => Stretch.Uniform,
             _ => Stretch.Fill
         };
         _window.VideoPlayer.Stretch = stretch;

@@ -2944,16 +2944,7 @@ namespace VelneVik.Views
             public IntPtr Handle { get; }
         }
 
-        public void AddLog(string content)
-        {
-            // 面板没有日志区域：写入 RuntimeDiagnostics 同一 Logs 目录下的 widget.log，失败忽略
-            try
-            {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelneVik", "Logs");
-                Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, "widget.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {content}{Environment.NewLine}");
-            }
-            catch { }
-        }
+        // 面板没有日志区域：写入 RuntimeDiagnostics 同一 Logs 目录下的 widget.log
+        public void AddLog(string content) => RuntimeDiagnostics.AppendLog("widget.log", content);
     }
 }

@@ -39,10 +39,10 @@ namespace VelneVik.Views
             DateTime initial = time ?? DateTime.Now.AddMinutes(5);
             ReminderDate.SelectedDate = initial.Date;
             TimeBox.Text = initial.ToString("HH:mm:ss");
-            WeekdayBox.SelectedIndex = Math.Clamp(weeklyDay ?? (int)initial.DayOfWeek, 0, 6);
-            MonthlyDayBox.SelectedIndex = Math.Clamp(monthlyDay ?? initial.Day, 1, 31) - 1;
-            YearlyMonthBox.SelectedIndex = Math.Clamp(yearlyMonth ?? initial.Month, 1, 12) - 1;
-            YearlyDayBox.SelectedIndex = Math.Clamp(yearlyDay ?? initial.Day, 1, 31) - 1;
+            WeekdayBox.SelectedIndex = weeklyDay ?? (int)initial.DayOfWeek;
+            MonthlyDayBox.SelectedIndex = (monthlyDay ?? initial.Day) - 1;
+            YearlyMonthBox.SelectedIndex = (yearlyMonth ?? initial.Month) - 1;
+            YearlyDayBox.SelectedIndex = (yearlyDay ?? initial.Day) - 1;
 
             switch (type)
             {
@@ -111,12 +111,7 @@ namespace VelneVik.Views
                 case ReminderType.Yearly:
                     int month = YearlyMonthBox.SelectedIndex + 1;
                     int day = YearlyDayBox.SelectedIndex + 1;
-                    // 闰年也没有的日子（如 2 月 30 日）不接受；2 月 29 日在平年按 28 日提醒
-                    if (day > DateTime.DaysInMonth(2000, month))
-                    {
-                        MessageBox.Show(this, $"{month} 月没有 {day} 日，请重新选择", "设置提醒");
-                        return;
-                    }
+                    // 超出月末的日期按月末算（2 月 29 日在平年为 28 日）
                     first = DayInMonth(now.Year, month, day) + tod;
                     if (first <= now) first = DayInMonth(now.Year + 1, month, day) + tod;
                     break;
@@ -127,13 +122,8 @@ namespace VelneVik.Views
                         MessageBox.Show(this, "请选择提醒日期", "设置提醒");
                         return;
                     }
+                    // 单次提醒时间已过时，CheckReminders 在下一次检查时触发
                     first = date.Date + tod;
-                    // 单次提醒时间已过会在下一次检查时立即触发并完成，所以必须晚于现在
-                    if (first <= now)
-                    {
-                        MessageBox.Show(this, "提醒时间已过，请选择以后的时间", "设置提醒");
-                        return;
-                    }
                     break;
             }
 

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace VelneVik.Tests;
 
-public class Issue9WidgetDataTests
+public class WidgetDataManagerTests
 {
     [Fact]
     public void Notes_and_quick_launch_saved_as_the_widget_does_load_back_with_their_reminders()
