@@ -37,15 +37,9 @@ public class RenZiXingService
     /// </summary>
     private static readonly (string Keyword, VoiceScene Scene)[] MessageBoxScenes =
     {
-        ("激活成功", VoiceScene.CardActivated),
         ("已激活", VoiceScene.CardActivated),
-        ("不完整", VoiceScene.InfoError),
         ("完整信息", VoiceScene.InfoError),
-        ("不正确", VoiceScene.InfoError),
-        ("有误", VoiceScene.InfoError),
-        ("错误", VoiceScene.InfoError),
-        ("刷身份证", VoiceScene.FirstCard),
-        ("刷证", VoiceScene.FirstCard)
+        ("刷身份证", VoiceScene.FirstCard)
     };
 
     /// <summary>Texts of the dialog's confirm button (确定 / 确认 / 激活 ...).</summary>
@@ -228,28 +222,22 @@ public class RenZiXingService
     /// </summary>
     private void HandleDialogClosed()
     {
-        _dialog = IntPtr.Zero;
-        _lastRect = default;
-        _checkedIds.Clear();
-        _confirmId = null;
-
-        if (IsPaused)
-        {
-            Resume();
-            OnStatusAutoResumed?.Invoke();
-        }
+        ResetDialogState();
         OnHideControlWindow?.Invoke();
         OnFaceRecognitionClosed?.Invoke();
         OnVoiceRequest?.Invoke(VoiceScene.Complete);
     }
 
+    /// <summary>
+    /// Forgets the dialog and ends a pause. The message boxes already voiced stay known: each
+    /// check forgets those that are gone.
+    /// </summary>
     private void ResetDialogState()
     {
         _dialog = IntPtr.Zero;
         _lastRect = default;
         _checkedIds.Clear();
         _confirmId = null;
-        _handledBoxes.Clear();
         Resume();
     }
 
@@ -290,8 +278,7 @@ public class RenZiXingService
                 OnVoiceRequest?.Invoke(VoiceScene.IdError);
                 return;
             }
-            // SkipMinorWarning shows the reminder as off in MainWindow even when AdultVoice is saved on.
-            if (IsMinor(id) && _config.AdultVoice && !_config.SkipMinorWarning)
+            if (IsMinor(id) && _config.AdultVoice)
             {
                 _minorDecision = false;
                 OnVoiceRequest?.Invoke(VoiceScene.MinorWarning);
@@ -406,7 +393,7 @@ public class RenZiXingService
     /// <summary>
     /// Mutes or unmutes the host process's sessions on the default render device per
     /// MuteRenZiXingVoice. Called from the settings page (UI thread) and on each detection (poll
-    /// thread); before the dialog was ever seen the process is looked up through the dialog.
+    /// thread); before the dialog was ever seen the host process is unknown and nothing is done.
     /// </summary>
     public void SyncAudioMutePreference()
     {
@@ -414,13 +401,7 @@ public class RenZiXingService
         try
         {
             uint pid = _hostProcessId;
-            if (pid == 0)
-            {
-                var hWnd = Win32Helper.FindWindow(DialogClass, DialogTitle);
-                if (hWnd == IntPtr.Zero) return;
-                GetWindowThreadProcessId(hWnd, out pid);
-                if (pid == 0) return;
-            }
+            if (pid == 0) return;
 
             bool mute = _config.MuteRenZiXingVoice;
             using var enumerator = new MMDeviceEnumerator();
@@ -446,8 +427,9 @@ public class RenZiXingService
 
     /// <summary>
     /// All descendants whose class name contains classPart ("Edit" also finds RichEdit/TEdit).
+    /// The soft keyboard finds the dialog's edit boxes through it too.
     /// </summary>
-    private static List<IntPtr> GetChildWindows(IntPtr parent, string classPart)
+    internal static List<IntPtr> GetChildWindows(IntPtr parent, string classPart)
     {
         var result = new List<IntPtr>();
         EnumChildWindows(parent, (h, _) =>
@@ -490,10 +472,10 @@ public class RenZiXingService
     private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 
     [DllImport("user32.dll")]
-    private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
+    internal static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
 
     [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(IntPtr hWnd);
+    internal static extern bool IsWindowVisible(IntPtr hWnd);
 
     [DllImport("user32.dll")]
     private static extern bool IsWindowEnabled(IntPtr hWnd);
@@ -514,7 +496,7 @@ public class RenZiXingService
     private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, StringBuilder lParam);
 
     [DllImport("user32.dll")]
-    private static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+    internal static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
     private const uint WM_GETTEXT = 0x000D;
     private const uint WM_GETTEXTLENGTH = 0x000E;

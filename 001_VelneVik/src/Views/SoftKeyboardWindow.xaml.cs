@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -50,15 +49,15 @@ namespace VelneVik.Views
                 switch (key)
                 {
                     case "Back":
-                        PostMessage(edit, WM_CHAR, (IntPtr)VK_BACK, IntPtr.Zero);
+                        RenZiXingService.PostMessage(edit, WM_CHAR, (IntPtr)VK_BACK, IntPtr.Zero);
                         break;
                     case "Clear":
                         // 全选后退格，与手动清空的效果一致（会触发 EN_CHANGE）
-                        PostMessage(edit, EM_SETSEL, IntPtr.Zero, (IntPtr)(-1));
-                        PostMessage(edit, WM_CHAR, (IntPtr)VK_BACK, IntPtr.Zero);
+                        RenZiXingService.PostMessage(edit, EM_SETSEL, IntPtr.Zero, (IntPtr)(-1));
+                        RenZiXingService.PostMessage(edit, WM_CHAR, (IntPtr)VK_BACK, IntPtr.Zero);
                         break;
                     default:
-                        PostMessage(edit, WM_CHAR, (IntPtr)key[0], IntPtr.Zero);
+                        RenZiXingService.PostMessage(edit, WM_CHAR, (IntPtr)key[0], IntPtr.Zero);
                         break;
                 }
             }
@@ -77,27 +76,13 @@ namespace VelneVik.Views
             var dialog = Win32Helper.FindWindow(RenZiXingService.DialogClass, RenZiXingService.DialogTitle);
             if (dialog == IntPtr.Zero) return IntPtr.Zero;
 
+            var edits = RenZiXingService.GetChildWindows(dialog, "Edit");
             var info = new GUITHREADINFO { cbSize = Marshal.SizeOf<GUITHREADINFO>() };
-            uint threadId = GetWindowThreadProcessId(dialog, out _);
-            if (GetGUIThreadInfo(threadId, ref info) && info.hwndFocus != IntPtr.Zero &&
-                IsChild(dialog, info.hwndFocus) && IsEdit(info.hwndFocus))
+            uint threadId = RenZiXingService.GetWindowThreadProcessId(dialog, out _);
+            if (GetGUIThreadInfo(threadId, ref info) && edits.Contains(info.hwndFocus))
                 return info.hwndFocus;
 
-            var found = IntPtr.Zero;
-            EnumChildWindows(dialog, (h, _) =>
-            {
-                if (!IsWindowVisible(h) || !IsEdit(h)) return true;
-                found = h;
-                return false;
-            }, IntPtr.Zero);
-            return found;
-        }
-
-        private static bool IsEdit(IntPtr hWnd)
-        {
-            var sb = new StringBuilder(256);
-            return GetClassName(hWnd, sb, sb.Capacity) > 0 &&
-                   sb.ToString().Contains("Edit", StringComparison.OrdinalIgnoreCase);
+            return edits.FirstOrDefault(RenZiXingService.IsWindowVisible);
         }
 
         private void OnTitleDrag(object sender, MouseButtonEventArgs e)
@@ -120,28 +105,8 @@ namespace VelneVik.Views
             public Win32Helper.RECT rcCaret;
         }
 
-        private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
-
         [DllImport("user32.dll")]
         private static extern bool GetGUIThreadInfo(uint idThread, ref GUITHREADINFO pgui);
-
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsChild(IntPtr hWndParent, IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool EnumChildWindows(IntPtr hWndParent, EnumWindowsProc lpEnumFunc, IntPtr lParam);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
-
-        [DllImport("user32.dll")]
-        private static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll")]
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
