@@ -155,14 +155,14 @@ long WritePrivateProfileString(const wchar16 *section, const wchar16 *key, const
         sprintf(line, "%s=%s\n", k, v);
         cut_start = cut_end = se;
     } else {
-        sprintf(line, "%s[%s]\n%s=%s\n", (len && data[len - 1] != '\n') ? "\n" : "", sec, k, v);
+        sprintf(line, "[%s]\n%s=%s\n", sec, k, v);
         cut_start = cut_end = data + len;
     }
     long ok = 0;
     FILE *f = fopen(path, "wb");
     if (f) {
         fwrite(data, 1, cut_start - data, f);
-        /* A section whose last line has no newline gets one before the new key. */
+        /* A last line without a newline gets one before the new key or section. */
         if (cut_start == cut_end && cut_start > data && cut_start[-1] != '\n') fputc('\n', f);
         fputs(line, f);
         fwrite(cut_end, 1, data + len - cut_end, f);

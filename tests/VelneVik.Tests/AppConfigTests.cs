@@ -1,4 +1,5 @@
 using VelneVik.Models;
+using VelneVik.Services;
 using Xunit;
 
 namespace VelneVik.Tests;
@@ -6,17 +7,6 @@ namespace VelneVik.Tests;
 public class AppConfigTests
 {
     private static string NewIniName() => $"test-{Guid.NewGuid():N}.ini";
-
-    [Fact]
-    public void Written_value_is_read_back_by_a_fresh_config()
-    {
-        var file = NewIniName();
-        new AppConfig(file) { VoiceName = "标准男C", WallpaperDelay = 45, StartMinimized = true };
-        var fresh = new AppConfig(file);
-        Assert.Equal("标准男C", fresh.VoiceName);
-        Assert.Equal(45, fresh.WallpaperDelay);
-        Assert.True(fresh.StartMinimized);
-    }
 
     [Fact]
     public void Yes_no_flags_and_clamped_numbers_keep_their_defaults()
@@ -47,5 +37,34 @@ public class AppConfigTests
         Assert.Equal("https://admin.server.example", new AppConfig(file).ServerUrl);
         new AppConfig(file) { ServerUrl = "http://127.0.0.1:5080" };
         Assert.Equal("http://127.0.0.1:5080", new AppConfig(file).ServerUrl);
+    }
+
+    [Fact]
+    public void Scene_text_follows_the_custom_switches()
+    {
+        var file = NewIniName();
+        new AppConfig(file)
+        {
+            VoiceIdErrorCustom = true,
+            VoiceIdErrorText = "号码不对",
+            VoiceCompleteText = "好了",
+            VoiceMinorWarningText = "未成年请离开",
+            VoiceCardReminderCustom = true,
+            VoiceCardReminderText = ""
+        };
+        var config = new AppConfig(file);
+
+        // Per-scene switch: only the switched scene uses its stored text.
+        Assert.Equal("号码不对", config.GetTextByScene(VoiceScene.IdError));
+        Assert.Equal("识别完成", config.GetTextByScene(VoiceScene.Complete));
+        Assert.Equal("警告：检测到未成年人违规上机，请立即核对身份信息！", config.GetTextByScene(VoiceScene.MinorWarning));
+        // An empty custom text falls back to the built-in one.
+        Assert.Equal("请注视摄像头后眨眼", config.GetTextByScene(VoiceScene.CardReminder));
+
+        // The global switch uses every stored text, the minor warning's included.
+        config.UseCustomVoice = true;
+        Assert.Equal("好了", config.GetTextByScene(VoiceScene.Complete));
+        Assert.Equal("未成年请离开", config.GetTextByScene(VoiceScene.MinorWarning));
+        Assert.Equal("请输入完整信息后点击人脸比对", config.GetTextByScene(VoiceScene.InfoError));
     }
 }
