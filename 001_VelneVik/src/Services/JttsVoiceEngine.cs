@@ -93,8 +93,8 @@ public static class JttsVoiceEngine
                 var dir = Path.GetDirectoryName(wavPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
-                // StringToHGlobalAnsi encodes with the process ANSI code page. Both buffers must
-                // be freed in the finally block, even when PlayToFile fails.
+                // ToGbk encodes with code page 936, the one set in cfg. Both buffers must be
+                // freed in the finally block, even when PlayToFile fails.
                 var textPtr = ToGbk(text);
                 var wavPtr = ToGbk(wavPath);
                 try
@@ -279,7 +279,15 @@ public static class JttsVoiceEngine
     // ----------------------------------------------------------------
     // ANSI（GBK）编码串助手
     // ----------------------------------------------------------------
-    private static IntPtr ToGbk(string s) => Marshal.StringToHGlobalAnsi(s);
+    private static IntPtr ToGbk(string s)
+    {
+        // 按 GBK 编码（不随系统 ANSI 代码页变化），以 0 结尾。
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        var bytes = System.Text.Encoding.GetEncoding(CODEPAGE_GB).GetBytes(s + "\0");
+        var ptr = Marshal.AllocHGlobal(bytes.Length);
+        Marshal.Copy(bytes, 0, ptr, bytes.Length);
+        return ptr;
+    }
 
     // ----------------------------------------------------------------
     // 结构体

@@ -123,6 +123,7 @@ public class WallpaperService : IDisposable
         // The idle timer keeps running, so Start is needed to allow the window to show again.
         _manualClosed = true;
         CloseWindow();
+        UnclipCursor();
     }
 
     public void Restart(int idleDelaySeconds = 180, bool showQR = false, string displayMode = "扩展模式")
@@ -309,13 +310,13 @@ public class WallpaperService : IDisposable
             _window.ShowGuide(true);
         }
 
-        ShowCurrentImage();
-
-        // 启动轮播定时器（如果有多张静态图片）
+        // 启动轮播定时器（如果有多张静态图片）；当前为视频时 ShowCurrentImage 会再停止它
         if (HasMultipleStaticImages())
         {
             StartCycling();
         }
+
+        ShowCurrentImage();
 
         // 扩展模式：锁定鼠标到主屏内，防止移入副屏
         if (_displayMode == "扩展模式")

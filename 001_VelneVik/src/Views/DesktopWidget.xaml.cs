@@ -58,6 +58,7 @@ namespace VelneVik.Views
 
         // UI 组件
         private DispatcherTimer _reminderTimer;
+        private bool _checkingReminders;
         private readonly TodoEditorFocusCoordinator _todoEditorFocus = new();
         private bool _isTodoEditing;
 
@@ -1310,7 +1311,8 @@ namespace VelneVik.Views
         {
             try
             {
-                using var sysIcon = System.Drawing.SystemIcons.Application;
+                // SystemIcons.Application is a shared cached icon, so it is not disposed here.
+                var sysIcon = System.Drawing.SystemIcons.Application;
                 using var bmp = sysIcon.ToBitmap();
                 using var ms = new MemoryStream();
                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
@@ -1352,7 +1354,9 @@ namespace VelneVik.Views
             try
             {
                 var info = new SHFILEINFO();
-                var hIcon = SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf(info), SHGFI_ICON);
+                // The icon handle comes back in info.hIcon; the return value only reports success.
+                SHGetFileInfo(path, 0, ref info, (uint)Marshal.SizeOf(info), SHGFI_ICON);
+                var hIcon = info.hIcon;
                 if (hIcon == IntPtr.Zero) return null;
                 try
                 {
@@ -1457,7 +1461,7 @@ namespace VelneVik.Views
                     AllowDrop = true
                 };
 
-                card.Drop += (s, e) => OnQuickLaunchItemDrop(card, item, e);
+                card.Drop += (s, e) => { e.Handled = true; OnQuickLaunchItemDrop(card, item, e); };
                 card.DragOver += (s, e) =>
                 {
                     // Over a card, files are copied in to replace this card's target, and cards
@@ -1648,7 +1652,7 @@ namespace VelneVik.Views
             // and settings apply. Otherwise the resolved target is started. File.Exists is false
             // for a null or empty LinkPath.
             string path = File.Exists(item.LinkPath) ? item.LinkPath : item.TargetPath;
-            if (!File.Exists(path))
+            if (!File.Exists(path) && !Directory.Exists(path))
             {
                 MessageBox.Show($"目标文件不存在：{item.TargetPath}");
                 return;
@@ -1743,6 +1747,7 @@ namespace VelneVik.Views
 
         private void OnQuickLaunchAreaDrop(DragEventArgs e)
         {
+            e.Handled = true;
             // Handle internal reorder: drop at end of list if not on another card
             if (e.Data.GetDataPresent("QuickLaunchItem"))
             {
@@ -1950,7 +1955,9 @@ namespace VelneVik.Views
             menu.Content = shell;
 
             // 定位到鼠标右键处
+            // PointToScreen gives device pixels; Left/Top are device-independent units.
             var pos = PointToScreen(Mouse.GetPosition(this));
+            pos = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.Transform(pos) ?? pos;
             menu.Left = pos.X;
             menu.Top = pos.Y;
 
@@ -2011,7 +2018,7 @@ namespace VelneVik.Views
 
         private static void ShowProperties(string path)
         {
-            if (!File.Exists(path))
+            if (!File.Exists(path) && !Directory.Exists(path))
             {
                 MessageBox.Show($"目标文件不存在：{path}");
                 return;
@@ -2539,6 +2546,7 @@ namespace VelneVik.Views
 
         private void OnTodoListDrop(object sender, DragEventArgs e)
         {
+            e.Handled = true;
             RemoveDropIndicator();
             if (!e.Data.GetDataPresent("ToDoItem")) return;
             if (e.Data.GetData("ToDoItem") is not ToDoItem draggedItem) return;
@@ -2628,6 +2636,10 @@ namespace VelneVik.Views
         /// </summary>
         private async void CheckReminders(object sender, EventArgs e)
         {
+            // A tick that arrives while an earlier pass still awaits speech is skipped, so the
+            // same reminder is not fired twice.
+            if (_checkingReminders) return;
+            _checkingReminders = true;
             // Any exception ends this pass. Remaining items are checked again on the next tick.
             try
             {
@@ -2669,9 +2681,12 @@ namespace VelneVik.Views
                         ToDoItems.RemoveAt(idx);
                         ToDoItems.Insert(idx, item);
                     }
+                    // The cards are built by hand from ToDoItems, so the list is rebuilt as well.
+                    RefreshTodoList();
                 }
             }
             catch (Exception) { }
+            finally { _checkingReminders = false; }
         }
 
         /// <summary>
