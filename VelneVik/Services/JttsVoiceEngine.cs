@@ -69,7 +69,7 @@ public static class JttsVoiceEngine
             lock (EngineLock)
             {
                 // 取当前配置（失败则用默认），再覆盖音色 / 速度 / 音量 / 音调。
-                if (JttsVoiceEngine.Native.jTTS_Get(out var cfg) != ERR_NONE)
+                if (Native.jTTS_Get(out var cfg) != ERR_NONE)
                 {
                     // nReserved must be a 12-element array to match SizeConst for ByValArray
                     // marshaling.
@@ -101,7 +101,7 @@ public static class JttsVoiceEngine
                 {
                     // Flag 0 and a null callback are passed, so the call returns once the file is
                     // written.
-                    if (JttsVoiceEngine.Native.jTTS_PlayToFile(textPtr, wavPtr, FORMAT_WAV, ref cfg, 0, IntPtr.Zero, 0) != ERR_NONE)
+                    if (Native.jTTS_PlayToFile(textPtr, wavPtr, FORMAT_WAV, ref cfg, 0, IntPtr.Zero, 0) != ERR_NONE)
                         return false;
                 }
                 finally
@@ -141,7 +141,7 @@ public static class JttsVoiceEngine
         {
             // This is a no-op before init. After it, EnsureInit starts the engine again.
             if (!_initialized) return;
-            try { JttsVoiceEngine.Native.jTTS_End(); } catch { /* best-effort */ }
+            try { Native.jTTS_End(); } catch { /* best-effort */ }
             // The flag is cleared even if jTTS_End throws.
             _initialized = false;
         }
@@ -161,9 +161,9 @@ public static class JttsVoiceEngine
                 _binDir = FindBinDir();
                 if (_binDir == null) return false; // 未装 jTTS Desktop
                 // 加入 DLL 搜索路径（依赖 DLL 与 voice 子 DLL）。
-                JttsVoiceEngine.Native.SetDllDirectory(_binDir);
+                Native.SetDllDirectory(_binDir);
                 // 不传 libpath：jTTS_ML.dll 已在 DLL 搜索路径里。
-                var ret = JttsVoiceEngine.Native.jTTS_Init(null, null);
+                var ret = Native.jTTS_Init(null, null);
                 // A return of 1 means an earlier init is still active, so it also counts as
                 // usable.
                 if (ret == ERR_NONE || ret == ERR_ALREADYINIT) { _initialized = true; return true; }
@@ -219,12 +219,12 @@ public static class JttsVoiceEngine
     {
         try
         {
-            var count = JttsVoiceEngine.Native.jTTS_GetVoiceCount();
+            var count = Native.jTTS_GetVoiceCount();
             // A count of zero or less skips the loop and returns null.
             for (int i = 0; i < count; i++)
             {
                 // Voices whose attributes fail to read, or that have an empty ID, are skipped.
-                if (JttsVoiceEngine.Native.jTTS_GetVoiceAttribute(i, out var attr) != ERR_NONE) continue;
+                if (Native.jTTS_GetVoiceAttribute(i, out var attr) != ERR_NONE) continue;
                 if (string.IsNullOrEmpty(attr.szVoiceID)) continue;
                 // 名称或 ID 相同，或传入名包含引擎音色名（撞名时取首个）。
                 if (voiceName.Equals(attr.szName, StringComparison.OrdinalIgnoreCase) ||
@@ -367,7 +367,7 @@ public static class JttsVoiceEngine
         public static extern int jTTS_Set(ref JttsConfig pConfig);
 
         // jTTS_PlayToFile(pcszText, pcszFileName, nFormat, pConfig, dwFlag, lpfnCallback, dwUserData)
-        // pcszText / pcszFileName 为 ANSI 编码指针（Marshal.StringToHGlobalAnsi）。
+        // pcszText / pcszFileName 为 GBK 编码指针（ToGbk）。
         [DllImport("jTTS_ML.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern int jTTS_PlayToFile(IntPtr pcszText, IntPtr pcszFileName,
             uint nFormat, ref JttsConfig pConfig, uint dwFlag, IntPtr lpfnCallback, uint dwUserData);
