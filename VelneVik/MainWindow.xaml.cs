@@ -80,7 +80,7 @@ namespace VelneVik
         // 初始化标志，防止 XAML 加载期间 SelectionChanged 被误触发
         private bool _isInitializing = true;    // 从 true 开始，初始化完成后改为 false
         private string _clientToken = string.Empty; // SignalR JWT Token
-        private string _currentWallpaperTab = "Static"; // 当前壁纸标签
+        private string _currentWallpaperTab = TAB_STATIC; // 当前壁纸标签
         private string _userName = "未命名用户"; // 本机注册用户名称
         private bool _skipStartupUpdateCheck; // true 时跳过本次启动自动更新检测
         private DateTime _lastTokenRefresh = DateTime.MinValue; // 上次Token刷新时间
@@ -306,7 +306,7 @@ namespace VelneVik
                         await ReloadVoiceListAsync();
                         
                         TxtServerStatus.Text = "已连接";
-                        TxtServerStatus.Foreground = (Brush)ThemeManager.Current.ColorCyan;
+                        TxtServerStatus.Foreground = ThemeManager.Current.ColorCyan;
                         StatusDot.Fill = TxtServerStatus.Foreground;
                         StatusText.Text = "守护中";
                         
@@ -362,8 +362,8 @@ namespace VelneVik
                                                       authResult.Message?.Contains("连接超时") == true))
                     {
                         TxtServerStatus.Text = "连接失败，5秒后重试...";
-                        TxtServerStatus.Foreground = (Brush)ThemeManager.Current.ColorRed;
-                        StatusDot.Fill = (Brush)ThemeManager.Current.ColorRed;
+                        TxtServerStatus.Foreground = ThemeManager.Current.ColorRed;
+                        StatusDot.Fill = ThemeManager.Current.ColorRed;
                         StatusText.Text = "连接异常";
                         await Task.Delay(5000);
                         continue;
@@ -1220,7 +1220,7 @@ namespace VelneVik
             if (CheckLockPosition.IsChecked == true && !_config.LockPosition)
             {
                 // 开启锁定时保存当前位置
-                var hWnd = Win32Helper.FindWindow("#32770", "请如实核对上网人本人有效证件后激活证件号码");
+                var hWnd = Win32Helper.FindWindow(RenZiXingService.DialogClass, RenZiXingService.DialogTitle);
                 if (hWnd != IntPtr.Zero && Win32Helper.GetWindowRect(hWnd, out var rect))
                 {
                     _config.PosLeft = rect.Left;
@@ -1235,8 +1235,7 @@ namespace VelneVik
             _config.WidgetShowQuickLaunch = CheckWidgetShowQuickLaunch.IsChecked == true;
             _config.WidgetShowToDo = CheckWidgetShowToDo.IsChecked == true;
             _config.WidgetVoiceReminder = CheckWidgetVoiceReminder.IsChecked == true;
-            int fontSize = ComboWidgetFontSize.SelectedIndex switch { 0 => 12, 2 => 16, _ => 14 };
-            _config.WidgetFontSize = fontSize;
+            _config.WidgetFontSize = ComboWidgetFontSize.SelectedIndex switch { 0 => 12, 2 => 16, _ => 14 };
             string theme = ComboWidgetTheme.SelectedIndex switch { 1 => "Glass", 2 => "NeonNoir", _ => "CloudWhite" };
             // The theme is switched only on an actual change, so unrelated setting edits do not
             // re-apply it.
@@ -1477,8 +1476,8 @@ namespace VelneVik
                 {
                     Width = 140, Height = 110, Margin = new Thickness(6),
                     CornerRadius = new CornerRadius(10),
-                    Background = (Brush)ThemeManager.Current.BgCardInner,
-                    BorderBrush = isSelected ? (Brush)ThemeManager.Current.BgAccent : (Brush)ThemeManager.Current.BorderCard,
+                    Background = ThemeManager.Current.BgCardInner,
+                    BorderBrush = isSelected ? ThemeManager.Current.BgAccent : ThemeManager.Current.BorderCard,
                     BorderThickness = new Thickness(isSelected ? 2 : 1),
                     Tag = file
                 };
@@ -1534,7 +1533,7 @@ namespace VelneVik
                         // 先显示视频图标占位
                         var placeholder = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                         placeholder.Children.Add(new TextBlock { Text = "🎬", FontSize = 28, HorizontalAlignment = HorizontalAlignment.Center });
-                        placeholder.Children.Add(new TextBlock { Text = "加载中...", Foreground = (Brush)ThemeManager.Current.TextMuted, FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,2,0,0) });
+                        placeholder.Children.Add(new TextBlock { Text = "加载中...", Foreground = ThemeManager.Current.TextMuted, FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,2,0,0) });
                         grid.Children.Add(placeholder);
                         // 异步提取视频缩略图
                         _ = LoadVideoThumbnailAsync(file, grid, placeholder, previewImg, thumbnailToken);
@@ -1544,7 +1543,7 @@ namespace VelneVik
                 // 文件名
                 var nameLabel = new TextBlock
                 {
-                    Text = fileName, Foreground = (Brush)ThemeManager.Current.InactiveText, FontSize = 10,
+                    Text = fileName, Foreground = ThemeManager.Current.InactiveText, FontSize = 10,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Bottom,
@@ -1597,14 +1596,14 @@ namespace VelneVik
             {
                 Width = 140, Height = 110, Margin = new Thickness(6),
                 CornerRadius = new CornerRadius(10),
-                Background = (Brush)ThemeManager.Current.BgCardInner,
-                BorderBrush = (Brush)ThemeManager.Current.BorderCard,
+                Background = ThemeManager.Current.BgCardInner,
+                BorderBrush = ThemeManager.Current.BorderCard,
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand
             };
             var addGrid = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            addGrid.Children.Add(new TextBlock { Text = "+", Foreground = (Brush)ThemeManager.Current.TextMuted, FontSize = 36, FontWeight = FontWeights.Light, HorizontalAlignment = HorizontalAlignment.Center });
-            addGrid.Children.Add(new TextBlock { Text = "添加壁纸", Foreground = (Brush)ThemeManager.Current.TextMuted, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center });
+            addGrid.Children.Add(new TextBlock { Text = "+", Foreground = ThemeManager.Current.TextMuted, FontSize = 36, FontWeight = FontWeights.Light, HorizontalAlignment = HorizontalAlignment.Center });
+            addGrid.Children.Add(new TextBlock { Text = "添加壁纸", Foreground = ThemeManager.Current.TextMuted, FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center });
             addCard.Child = addGrid;
             // The hand cursor on this card also keeps OnWindowContentDrag from starting a drag on
             // it.
