@@ -9,7 +9,7 @@ namespace VelneVik.Models
     public class ToDoItem
     {
         /// <summary>
-        /// Each new instance gets a fresh GUID. JSON deserialization replaces it with the stored
+        /// Each new instance gets a fresh GUID. XML deserialization replaces it with the stored
         /// Id.
         /// </summary>
         public string Id { get; set; } = Guid.NewGuid().ToString();

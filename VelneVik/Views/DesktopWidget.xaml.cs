@@ -220,7 +220,7 @@ namespace VelneVik.Views
             // Focus is requested at Input priority, after the click that started editing has
             // finished routing. The active box is checked again because editing may have moved to
             // another box or ended in the meantime.
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 if (!_todoEditorFocus.IsActive(contentBox))
                     return;
@@ -233,7 +233,7 @@ namespace VelneVik.Views
                     contentBox.Focus();
                     Keyboard.Focus(contentBox);
                 }
-            }), DispatcherPriority.Input);
+            }, DispatcherPriority.Input);
         }
 
         private void EndTodoEditing(TextBox contentBox)
@@ -310,7 +310,7 @@ namespace VelneVik.Views
             var todoData = _dataManager.LoadToDo();
             foreach (var item in todoData.Items) ToDoItems.Add(item);
 
-            // 启动时清理孤儿图标：删掉 QuickLaunch.json 中没有引用的 icons 文件
+            // 启动时清理孤儿图标：删掉 QuickLaunch.xml 中没有引用的 icons 文件
             CleanupOrphanIcons();
         }
 
@@ -641,8 +641,7 @@ namespace VelneVik.Views
             {
                 contentBorder.Visibility = Visibility.Visible;
                 if (divider != null) divider.Visibility = Visibility.Visible;
-                double expandedHeight = GetPanelSavedHeight(panelContainer);
-                panelContainer.Height = expandedHeight;
+                panelContainer.Height = GetPanelSavedHeight(panelContainer);
             }
             else
             {
@@ -1101,7 +1100,7 @@ namespace VelneVik.Views
                 {
                     for (FrameworkElement cur = srcEl; cur != null; cur = VisualTreeHelper.GetParent(cur) as FrameworkElement)
                     {
-                        if (cur is Border cur2 && cur2.Cursor == Cursors.Hand)
+                        if (cur is Border curBorder && curBorder.Cursor == Cursors.Hand)
                             return;
                     }
                 }
@@ -1312,8 +1311,7 @@ namespace VelneVik.Views
             try
             {
                 // SystemIcons.Application is a shared cached icon, so it is not disposed here.
-                var sysIcon = System.Drawing.SystemIcons.Application;
-                using var bmp = sysIcon.ToBitmap();
+                using var bmp = System.Drawing.SystemIcons.Application.ToBitmap();
                 using var ms = new MemoryStream();
                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 ms.Position = 0;
@@ -1517,10 +1515,9 @@ namespace VelneVik.Views
                 };
 
                 var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                var imgSource = LoadItemIcon(item);
                 var img = new System.Windows.Controls.Image
                 {
-                    Source = imgSource,
+                    Source = LoadItemIcon(item),
                     Width = 34, Height = 34,
                     Stretch = System.Windows.Media.Stretch.Uniform,
                     HorizontalAlignment = HorizontalAlignment.Center
@@ -2738,15 +2735,15 @@ namespace VelneVik.Views
                     int month = item.YearlyMonth ?? fixedTime.Month;
                     int yday = item.YearlyDay ?? fixedTime.Day;
                     int cy = now.Year;
-                    // actualYear holds the clamped day, not a year. For example, 29 February
-                    // becomes the 28th in a non-leap year.
-                    int actualYear = Math.Min(yday, DateTime.DaysInMonth(cy, month));
-                    DateTime nextYearly = new DateTime(cy, month, actualYear) + tod;
+                    // A day beyond the month's end is clamped, so 29 February becomes the 28th in
+                    // a non-leap year.
+                    int actualYearlyDay = Math.Min(yday, DateTime.DaysInMonth(cy, month));
+                    DateTime nextYearly = new DateTime(cy, month, actualYearlyDay) + tod;
                     if (nextYearly <= now)
                     {
                         cy += 1;
-                        actualYear = Math.Min(yday, DateTime.DaysInMonth(cy, month));
-                        nextYearly = new DateTime(cy, month, actualYear) + tod;
+                        actualYearlyDay = Math.Min(yday, DateTime.DaysInMonth(cy, month));
+                        nextYearly = new DateTime(cy, month, actualYearlyDay) + tod;
                     }
                     return nextYearly;
 
